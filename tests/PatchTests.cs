@@ -27,7 +27,8 @@ public class PatchTests
         return path;
     }
 
-    string Sha(string text)
+    // Puts the content into the release folder, where the stand-in serves it by hash, and returns that hash.
+    string Publish(string text)
     {
         string path = Path.Combine(release, "file" + text.GetHashCode());
         File.WriteAllText(path, text);
@@ -39,7 +40,7 @@ public class PatchTests
     Uri Serve(string manifest, params string[] files)
     {
         var entries = files.Select(f => f.Split('=')).Select(f =>
-            "{'path':'" + f[0] + "','size':" + f[1].Length + ",'sha256':'" + Sha(f[1]) + "','acceptedBeforeSha256':[" + (f.Length > 2 ? "'" + Sha(f[2]) + "'" : "") + "]}");
+            "{'path':'" + f[0] + "','size':" + f[1].Length + ",'sha256':'" + Publish(f[1]) + "','acceptedBeforeSha256':[" + (f.Length > 2 ? "'" + Publish(f[2]) + "'" : "") + "]}");
         File.WriteAllText(Path.Combine(release, "manifest.json"), manifest.Replace("[F]", "[" + string.Join(",", entries) + "]").Replace('\'', '"'));
         int port = FreePort();
         StandInServers.Patches(release, port);
