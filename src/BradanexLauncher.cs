@@ -75,7 +75,7 @@ public class BradanexLauncher : Form {
             var result=await Task.Run(()=>{ var u=new Uri(config.manifestUrl); var m=PatchEngine.ReadManifest(u); return PatchEngine.Apply(client,u,m,p=>((IProgress<PatchProgress>)notify).Report(p),null); });
             ready=true; version.Text="แพตช์เวอร์ชัน "+result.version+" · พร้อมเล่น"; progress.Value=100;
             status.Text=result.changed==0?"ไฟล์เกมเป็นเวอร์ชันล่าสุดแล้ว ไม่ต้องดาวน์โหลดเพิ่ม":"อัปเดตเรียบร้อย "+result.changed+" ไฟล์ · สำรองของเดิมไว้แล้ว";
-        } catch(Exception e){ status.Text="ยังไม่พร้อมเข้าเกม: "+e.Message; version.Text="ตรวจแพตช์ไม่สำเร็จ"; File.WriteAllText(Path.Combine(home,"launcher-last-error.log"),e.Message,System.Text.UTF8Encoding.UTF8); } finally { busy=false; check.Enabled=true; play.Enabled=ready; }
+        } catch(Exception e){ status.Text="ยังไม่พร้อมเข้าเกม: "+e.Message; version.Text="ตรวจแพตช์ไม่สำเร็จ"; try { File.WriteAllText(Path.Combine(home,"launcher-last-error.log"),e.Message,System.Text.UTF8Encoding.UTF8); } catch { } } finally { busy=false; check.Enabled=true; play.Enabled=ready; }
         await PollServer();
     }
     /// <summary>

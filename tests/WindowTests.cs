@@ -3,7 +3,9 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -96,6 +98,28 @@ public class WindowTests
             Find(form, t => t == "ยังไม่พร้อมเข้าเกม: โฟลเดอร์ Client ไม่ตรงกับชุดที่ตั้งไว้ใน launcher.json");
             Assert.False(Find(form, t => t.StartsWith("เข้าเกม")).Enabled);
         }
+    }
+
+    [Fact]
+    public void FailedCheckEndsQuietlyWhenTheErrorLogCannotBeWritten()
+    {
+        var config = Config();
+        config.clientExeSha256 = new string('0', 64);
+        // A folder in the log's place makes the log write fail, as in an install folder the user cannot write.
+        var log = Path.Combine(Home, "launcher-last-error.log");
+        File.Delete(log);
+        Directory.CreateDirectory(log);
+        try
+        {
+            using (var form = Open(config))
+            {
+                Find(form, t => t == "ตรวจแพตช์ไม่สำเร็จ");
+                var check = (Task)typeof(BradanexLauncher).GetMethod("UpdatePatch", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                while (!check.IsCompleted) { Application.DoEvents(); Thread.Sleep(20); }
+                Assert.Null(check.Exception);
+            }
+        }
+        finally { Directory.Delete(log); }
     }
 
     [Fact]
