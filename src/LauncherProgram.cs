@@ -1,13 +1,8 @@
 using System;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.IO;
-using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 public static class LauncherProgram
 {
