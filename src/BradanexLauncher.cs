@@ -20,7 +20,7 @@ public class BradanexLauncher : Form {
         home = AppDomain.CurrentDomain.BaseDirectory;
         Text="Fanta Tennis by BradaNex | Launcher 1.0"; ClientSize=new Size(940,650); FormBorderStyle=FormBorderStyle.FixedSingle;
         MaximizeBox=false; StartPosition=FormStartPosition.CenterScreen; BackColor=dark; ForeColor=Color.White; ShowIcon=false; Font=new Font("Leelawadee UI",11); DoubleBuffered=true;
-        config = PatchEngine.Json.Deserialize<LauncherConfig>(File.ReadAllText(Path.Combine(home,"launcher.json"), System.Text.UTF8Encoding.UTF8));
+        config = PatchEngine.Json.Deserialize<LauncherConfig>(File.ReadAllText(Path.Combine(home,"launcher.json"), System.Text.Encoding.UTF8));
         // Only the two known gate names are accepted, so a primary and a second launcher still
         // share the same gate name set.
         if(config.launchGateName!="Local\\BradaNexFantaLaunchPrimary1" && config.launchGateName!="Local\\BradaNexFantaLaunchSecond1") throw new IOException("การตั้งค่า Launcher ไม่ตรงกับ Client ชุดนี้");
@@ -74,14 +74,14 @@ public class BradanexLauncher : Form {
             var result=await Task.Run(()=>{ var u=new Uri(config.manifestUrl); var m=PatchEngine.ReadManifest(u); return PatchEngine.Apply(client,u,m,p=>((IProgress<PatchProgress>)notify).Report(p),null); });
             ready=true; version.Text="แพตช์เวอร์ชัน "+result.version+" · พร้อมเล่น"; progress.Value=100;
             status.Text=result.changed==0?"ไฟล์เกมเป็นเวอร์ชันล่าสุดแล้ว ไม่ต้องดาวน์โหลดเพิ่ม":"อัปเดตเรียบร้อย "+result.changed+" ไฟล์ · สำรองของเดิมไว้แล้ว";
-        } catch(Exception e){ status.Text="ยังไม่พร้อมเข้าเกม: "+e.Message; version.Text="ตรวจแพตช์ไม่สำเร็จ"; try { File.WriteAllText(Path.Combine(home,"launcher-last-error.log"),e.Message,System.Text.UTF8Encoding.UTF8); } catch { } } finally { busy=false; check.Enabled=true; play.Enabled=ready; }
+        } catch(Exception e){ status.Text="ยังไม่พร้อมเข้าเกม: "+e.Message; version.Text="ตรวจแพตช์ไม่สำเร็จ"; try { File.WriteAllText(Path.Combine(home,"launcher-last-error.log"),e.Message,System.Text.Encoding.UTF8); } catch { } } finally { busy=false; check.Enabled=true; play.Enabled=ready; }
         await PollServer();
     }
     /// <summary>
     /// The polling flag keeps overlapping timer ticks from running two probes at once. A probe
     /// counts as down after 1500 ms, or on any exception.
     /// </summary>
-    async Task PollServer(){ if(polling) return; polling=true; bool up=await Task.Run(()=>{ try { using(var t=new System.Net.Sockets.TcpClient()){ var r=t.BeginConnect(config.gameHost,5894,null,null); if(!r.AsyncWaitHandle.WaitOne(1500)) return false; t.EndConnect(r); return true; } } catch { return false; } }); server.Text=up?"● เซิร์ฟเวอร์พร้อมใช้งาน":"○ เซิร์ฟเวอร์ยังไม่เปิด"; server.ForeColor=up?Color.FromArgb(111,214,166):muted; polling=false; }
+    async Task PollServer(){ if(polling) return; polling=true; bool up=await Task.Run(()=>{ try { using(var t=new TcpClient()){ var r=t.BeginConnect(config.gameHost,5894,null,null); if(!r.AsyncWaitHandle.WaitOne(1500)) return false; t.EndConnect(r); return true; } } catch { return false; } }); server.Text=up?"● เซิร์ฟเวอร์พร้อมใช้งาน":"○ เซิร์ฟเวอร์ยังไม่เปิด"; server.ForeColor=up?Color.FromArgb(111,214,166):muted; polling=false; }
     async void LaunchGame(){
         try{
             if(!ready || busy || launching) return;
