@@ -25,8 +25,8 @@ public class BradanexLauncher : Form {
         // share the same gate name set.
         if(config.launchGateName!="Local\\BradaNexFantaLaunchPrimary1" && config.launchGateName!="Local\\BradaNexFantaLaunchSecond1") throw new IOException("การตั้งค่า Launcher ไม่ตรงกับ Client ชุดนี้");
         client = Path.GetFullPath(Path.Combine(home, config.clientDirectory));
-        PatchEngine.Endpoint(new Uri(config.manifestUrl));
-        PatchEngine.WebsiteEndpoint(new Uri(config.websiteUrl));
+        PatchEngine.ValidateEndpoint(new Uri(config.manifestUrl));
+        PatchEngine.ValidateWebsiteEndpoint(new Uri(config.websiteUrl));
         // An empty host defaults to loopback. Any host outside the two allowed values stops
         // construction.
         if(string.IsNullOrEmpty(config.gameHost)) config.gameHost="127.0.0.1";
@@ -60,7 +60,7 @@ public class BradanexLauncher : Form {
     /// The executable must exist, and its SHA-256 must match the configured value, before any patch
     /// or launch. Any mismatch raises IOException.
     /// </summary>
-    void VerifyClient(){ string exe=Path.Combine(client,"FantaTennis.exe"); if(!File.Exists(exe) || !PatchEngine.Digest(config.clientExeSha256) || PatchEngine.Hash(exe)!=config.clientExeSha256) throw new IOException("โฟลเดอร์ Client ไม่ตรงกับชุดที่ตั้งไว้ใน launcher.json"); PatchEngine.NoLinks(client); }
+    void VerifyClient(){ string exe=Path.Combine(client,"FantaTennis.exe"); if(!File.Exists(exe) || !PatchEngine.IsDigest(config.clientExeSha256) || PatchEngine.Hash(exe)!=config.clientExeSha256) throw new IOException("โฟลเดอร์ Client ไม่ตรงกับชุดที่ตั้งไว้ใน launcher.json"); PatchEngine.NoLinks(client); }
     async Task UpdatePatch(){
         // A check is ignored while another check or a launch is running, so the two never touch
         // the client folder at the same time.
@@ -85,10 +85,10 @@ public class BradanexLauncher : Form {
     async void LaunchGame(){
         try{
             if(!ready || busy || launching) return;
-            VerifyClient(); int installed=Process.GetProcessesByName("FantaTennis").Length;
+            VerifyClient(); int running=Process.GetProcessesByName("FantaTennis").Length;
             // With second-client mode, exactly one game process must already be running; otherwise
             // none may be. For example, two running processes block both modes.
-            if((!config.allowSecondClient && installed!=0) || (config.allowSecondClient && installed!=1)) throw new IOException(config.allowSecondClient ? "เปิดเกมหลักหนึ่งหน้าต่างก่อน แล้วจึงเปิดตัวที่สองครับ" : "เกมเปิดอยู่แล้ว เปิดตัวที่สองผ่าน Launcher ในโฟลเดอร์ตัวที่สองได้ครับ");
+            if((!config.allowSecondClient && running!=0) || (config.allowSecondClient && running!=1)) throw new IOException(config.allowSecondClient ? "เปิดเกมหลักหนึ่งหน้าต่างก่อน แล้วจึงเปิดตัวที่สองครับ" : "เกมเปิดอยู่แล้ว เปิดตัวที่สองผ่าน Launcher ในโฟลเดอร์ตัวที่สองได้ครับ");
             // A connect attempt that does not finish within 4000 ms stops the launch before the
             // gate is taken or the game is started.
             using(var tcp=new TcpClient()){ var wait=tcp.BeginConnect(config.gameHost,5894,null,null); if(!wait.AsyncWaitHandle.WaitOne(4000)) throw new IOException("เชื่อมต่อเซิร์ฟเวอร์ไม่ได้ กรุณาตรวจพอร์ตหรือรอเซิร์ฟเวอร์เปิด"); tcp.EndConnect(wait); }

@@ -65,17 +65,17 @@ public static class PatchEngine
         using (var input = File.OpenRead(path))
         {
             byte[] digest = sha.ComputeHash(input);
-            // The hash is returned as lowercase hex to match the format that Digest requires.
+            // The hash is returned as lowercase hex to match the format that IsDigest requires.
             return BitConverter.ToString(digest).Replace("-", "").ToLowerInvariant();
         }
     }
 
-    public static bool Digest(string text)
+    public static bool IsDigest(string text)
     {
         return text != null && Regex.IsMatch(text, "^[0-9a-f]{64}$");
     }
 
-    public static void Endpoint(Uri url)
+    public static void ValidateEndpoint(Uri url)
     {
         // Plain HTTP is allowed only for the local loopback host. All other endpoints must use
         // HTTPS, and user info or fragments are refused.
@@ -87,14 +87,14 @@ public static class PatchEngine
         }
     }
 
-    public static void WebsiteEndpoint(Uri url)
+    public static void ValidateWebsiteEndpoint(Uri url)
     {
-        Endpoint(url);
+        ValidateEndpoint(url);
     }
 
     public static byte[] Fetch(Uri url, long maximum, Action<long, long> progress)
     {
-        Endpoint(url);
+        ValidateEndpoint(url);
         var request = (HttpWebRequest)WebRequest.Create(url);
         // Redirects are not followed, so every request stays on an endpoint that passed the check.
         request.AllowAutoRedirect = false;
@@ -149,8 +149,8 @@ public static class PatchEngine
         {
             // Each file must be 1 byte to 64 MiB, and the whole list must be at most 256 MiB.
             // acceptedBeforeSha256 may be empty but not null.
-            if (!Digest(file.sha256) || file.size <= 0 || file.size > 67108864 ||
-                file.acceptedBeforeSha256 == null || file.acceptedBeforeSha256.Any(item => !Digest(item)))
+            if (!IsDigest(file.sha256) || file.size <= 0 || file.size > 67108864 ||
+                file.acceptedBeforeSha256 == null || file.acceptedBeforeSha256.Any(item => !IsDigest(item)))
             {
                 throw new InvalidDataException("รายการไฟล์แพตช์ไม่ถูกต้อง");
             }

@@ -157,6 +157,6 @@ public class PatchTests
     [InlineData("https://patch.example/manifest.json#top")]
     public void RefusesEndpointsOutsideHttpsAndLoopback(string url)
     {
-        Assert.Throws<InvalidDataException>(() => PatchEngine.Endpoint(new Uri(url)));
+        Assert.Throws<InvalidDataException>(() => PatchEngine.ValidateEndpoint(new Uri(url)));
     }
 }
